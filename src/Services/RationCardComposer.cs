@@ -26,12 +26,12 @@ namespace NorroRex.Services
             return brush;
         }
 
-        private static readonly SolidColorBrush RedBrush = Freeze(Color.FromRgb(0xE6, 0x23, 0x0A));
-        private static readonly SolidColorBrush BlackBrush = Freeze(Color.FromRgb(0x0A, 0x0A, 0x0A));
-        private static readonly SolidColorBrush NavyBrush = Freeze(Color.FromRgb(0x02, 0x08, 0x3C));
+        internal static readonly SolidColorBrush RedBrush = Freeze(Color.FromRgb(0xE6, 0x23, 0x0A));
+        internal static readonly SolidColorBrush BlackBrush = Freeze(Color.FromRgb(0x0A, 0x0A, 0x0A));
+        internal static readonly SolidColorBrush NavyBrush = Freeze(Color.FromRgb(0x02, 0x08, 0x3C));
 
-        private static readonly Typeface ArialBold = new(new FontFamily("Arial"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
-        private static readonly Typeface ArialRegular = new(new FontFamily("Arial"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+        internal static readonly Typeface ArialBold = new(new FontFamily("Arial"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
+        internal static readonly Typeface ArialRegular = new(new FontFamily("Arial"), FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
 
         private const string FrontResourcePath = "Resources/images/backgrounds/rationcard-front.jpeg";
         private const string BackResourcePath = "Resources/images/backgrounds/rationcard-back.jpeg";
@@ -137,7 +137,7 @@ namespace NorroRex.Services
 
         // Each text is centered vertically on its row band rather than sharing one baseline;
         // the optional yShift nudges it within the band.
-        private static void DrawText(DrawingContext dc, string text, double x, double yTop, double yBottom, Typeface typeface, double fontSize, Brush brush, double yShift = 0)
+        internal static void DrawText(DrawingContext dc, string text, double x, double yTop, double yBottom, Typeface typeface, double fontSize, Brush brush, double yShift = 0)
         {
             // pixelsPerDip of 1.0 matches the 96 DPI render target.
             var formattedText = new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, typeface, fontSize, brush, 1.0);
@@ -168,7 +168,7 @@ namespace NorroRex.Services
             bottom = top + ExtraRowHeight;
         }
 
-        private static BitmapSource Render(DrawingVisual visual, int pixelWidth, int pixelHeight)
+        internal static BitmapSource Render(DrawingVisual visual, int pixelWidth, int pixelHeight)
         {
             // At 96 DPI one drawing unit is one pixel. RetagDpi then tags the result as 300 DPI
             // for printing.
