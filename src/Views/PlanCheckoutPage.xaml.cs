@@ -129,8 +129,8 @@ public partial class PlanCheckoutPage : Page
         int? durationInDays;
         if (OptionCombo.SelectedItem is PackageOptionDto option)
         {
-            price = Pricing.Effective(option.Price, option.PromotionalPrice);
-            durationInDays = option.DurationInDays;
+            price = Pricing.Effective(option.Price, option.PromotionalPrice ?? _package.PromotionalPrice);
+            durationInDays = option.DurationInDays ?? _package.DurationInDays;
         }
         else
         {
