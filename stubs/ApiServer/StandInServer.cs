@@ -1,4 +1,4 @@
-// Stand-in for the program's own back end: the routes of ../../../shared/PLAN.md over StandInState.
+// Stand-in for the program's own back end: every route its clients call, over StandInState.
 using System.Globalization;
 using System.Text.Json;
 using NorroRex.Services;
@@ -186,13 +186,11 @@ public static class StandInServer
             }
             var row = new PackageDisplayRow { Package = package, Option = option };
             var wallet = WalletCredit(account, body.WalletCreditToApply, row.EffectivePrice);
-            var purchase = AddPurchase(account, "Plan", row.EffectivePrice - wallet, wallet, row.DisplayName,
-                p => new Purchase
-                {
-                    Id = p.Id, Kind = p.Kind, AccountId = p.AccountId, GatewayOrderId = p.GatewayOrderId, Amount = p.Amount,
-                    WalletCredit = p.WalletCredit, Description = p.Description, Package = package, Option = option,
-                    ApplyImmediately = body.ApplyImmediately,
-                });
+            var purchase = AddPurchase(account, new Purchase
+            {
+                Kind = "Plan", Amount = row.EffectivePrice - wallet, WalletCredit = wallet, Description = row.DisplayName,
+                Package = package, Option = option, ApplyImmediately = body.ApplyImmediately,
+            });
             return Results.Ok(Checkout(account, purchase));
         }));
 
@@ -287,11 +285,7 @@ public static class StandInServer
         {
             var pack = Seed.CreditPacks.FirstOrDefault(p => p.Id == body.PackId);
             if (pack == null) return Fail("This credit pack is no longer available.", 404);
-            var purchase = AddPurchase(account, "Credits", pack.Price, 0, pack.Name, p => new Purchase
-            {
-                Id = p.Id, Kind = p.Kind, AccountId = p.AccountId, GatewayOrderId = p.GatewayOrderId, Amount = p.Amount,
-                Description = p.Description, Pack = pack,
-            });
+            var purchase = AddPurchase(account, new Purchase { Kind = "Credits", Amount = pack.Price, Description = pack.Name, Pack = pack });
             return Results.Ok(Checkout(account, purchase));
         }));
 
@@ -336,18 +330,18 @@ public static class StandInServer
             var total = subtotal + gst.Cgst + gst.Sgst + gst.Igst + delivery;
             var wallet = WalletCredit(account, body.WalletCreditToApply, total);
             var orderNumber = 1001 + Purchases.Count(p => p.Kind == "Order");
-            var purchase = AddPurchase(account, "Order", total - wallet, wallet, $"Order #{orderNumber}", p => new Purchase
+            var purchase = AddPurchase(account, new Purchase
             {
-                Id = p.Id, Kind = p.Kind, AccountId = p.AccountId, GatewayOrderId = p.GatewayOrderId, Amount = p.Amount,
-                WalletCredit = p.WalletCredit, Description = p.Description, OrderNumber = orderNumber,
+                Kind = "Order", Amount = total - wallet, WalletCredit = wallet, Description = $"Order #{orderNumber}", OrderNumber = orderNumber,
                 StockLines = body.Items.Select(i => (i.ProductId, i.SelectedOption, i.Quantity)).ToList(),
                 Order = new OrderResponseDto
                 {
-                    Succeeded = true, OrderId = p.Id.ToString(CultureInfo.InvariantCulture), OrderNumber = orderNumber, Amount = p.Amount,
-                    Currency = "INR", DeliveryChargeTotal = delivery, TaxableAmount = subtotal, IsInterState = gst.IsInterState,
-                    GstRate = Seed.Seller.GstRate, CgstAmount = gst.Cgst, SgstAmount = gst.Sgst, IgstAmount = gst.Igst, Items = lines,
+                    Succeeded = true, OrderNumber = orderNumber, Amount = total - wallet, Currency = "INR", DeliveryChargeTotal = delivery,
+                    TaxableAmount = subtotal, IsInterState = gst.IsInterState, GstRate = Seed.Seller.GstRate, CgstAmount = gst.Cgst,
+                    SgstAmount = gst.Sgst, IgstAmount = gst.Igst, Items = lines,
                 },
             });
+            purchase.Order!.OrderId = purchase.Id.ToString(CultureInfo.InvariantCulture);
             return Results.Ok(Checkout(account, purchase));
         }));
 
@@ -416,13 +410,12 @@ public static class StandInServer
     private static decimal WalletCredit(Account account, decimal? requested, decimal price) =>
         Math.Max(0, Math.Min(requested ?? 0, Math.Min(account.WalletBalance, price - 1m)));
 
-    private static Purchase AddPurchase(Account account, string kind, decimal amount, decimal wallet, string description, Func<Purchase, Purchase> complete)
+    /// <summary>Records a purchase of the account under a new id and gateway order.</summary>
+    private static Purchase AddPurchase(Account account, Purchase purchase)
     {
-        var purchase = complete(new Purchase
-        {
-            Id = Purchases.Count + 1, Kind = kind, AccountId = account.Id, GatewayOrderId = "order_" + RandomToken(8),
-            Amount = amount, WalletCredit = wallet, Description = description,
-        });
+        purchase.Id = Purchases.Count + 1;
+        purchase.AccountId = account.Id;
+        purchase.GatewayOrderId = "order_" + RandomToken(8);
         Purchases.Add(purchase);
         return purchase;
     }

@@ -32,10 +32,10 @@ public sealed class Account
 /// <summary>A plan purchase, a credit pack purchase or a shop order, waiting for or past payment.</summary>
 public sealed class Purchase
 {
-    public int Id { get; init; }
+    public int Id { get; set; }
     public string Kind { get; init; } = string.Empty;
-    public int AccountId { get; init; }
-    public string GatewayOrderId { get; init; } = string.Empty;
+    public int AccountId { get; set; }
+    public string GatewayOrderId { get; set; } = string.Empty;
     public DateTime CreatedAtUtc { get; init; } = DateTime.UtcNow;
     public decimal Amount { get; init; }
     public decimal WalletCredit { get; init; }
