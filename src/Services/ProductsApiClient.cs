@@ -143,10 +143,10 @@ public static class ProductsApiClient
         string shippingPhone,
         ProfileAddressDto billingAddress,
         ProfileAddressDto shippingAddress,
-        string? couponCode,
+        string? orderNotes,
         decimal? walletCreditToApply) =>
         ApiRequest.SendAsync<CheckoutSessionDto>(HttpMethod.Post, "api/orders", bearerToken,
-            new { items, shippingName, shippingPhone, billingAddress, shippingAddress, couponCode, walletCreditToApply });
+            new { items, shippingName, shippingPhone, billingAddress, shippingAddress, orderNotes, walletCreditToApply });
 
     public static Task<ApiResult<OrderResponseDto>> VerifyOrderAsync(
         int orderId, string razorpayOrderId, string razorpayPaymentId, string razorpaySignature) =>

@@ -333,7 +333,7 @@ public static class StandInServer
             var purchase = AddPurchase(account, new Purchase
             {
                 Kind = "Order", Amount = total - wallet, WalletCredit = wallet, Description = $"Order #{orderNumber}", OrderNumber = orderNumber,
-                StockLines = body.Items.Select(i => (i.ProductId, i.SelectedOption, i.Quantity)).ToList(),
+                StockLines = body.Items.Select(i => (i.ProductId, i.Quantity)).ToList(),
                 Order = new OrderResponseDto
                 {
                     Succeeded = true, OrderNumber = orderNumber, Amount = total - wallet, Currency = "INR", DeliveryChargeTotal = delivery,
@@ -347,7 +347,7 @@ public static class StandInServer
 
         app.MapPost("api/orders/verify", (VerifyRequest body) => Verify(body.OrderId, "Order", body, purchase =>
         {
-            foreach (var (productId, _, quantity) in purchase.StockLines)
+            foreach (var (productId, quantity) in purchase.StockLines)
             {
                 var product = Seed.Products.First(p => p.Id == productId);
                 product.StockQuantity = Math.Max(0, product.StockQuantity - quantity);

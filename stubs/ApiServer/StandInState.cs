@@ -54,7 +54,7 @@ public sealed class Purchase
     // Shop orders
     public int OrderNumber { get; init; }
     public OrderResponseDto? Order { get; init; }
-    public List<(string ProductId, string? Option, int Quantity)> StockLines { get; init; } = new();
+    public List<(string ProductId, int Quantity)> StockLines { get; init; } = new();
     public bool NeverExpires => Package != null && (Option?.DurationInDays ?? Package.DurationInDays) == null;
 }
 
