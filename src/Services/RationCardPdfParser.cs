@@ -87,7 +87,8 @@ public static class RationCardPdfParser
     }
 
     // Each member is one numbered line of the member table: "1 SAMPLE NAME". Rows are kept in the
-    // order they appear.
+    // order they appear. The extracted text ends its lines with Environment.NewLine, so a line may
+    // end in "\r\n".
     private static IReadOnlyList<string> ParseMembers(string text)
     {
         int tableStart = text.IndexOf(MemberTableHeading, StringComparison.OrdinalIgnoreCase);
@@ -96,7 +97,7 @@ public static class RationCardPdfParser
             throw new RationCardParseException("Couldn't find the member details section in this PDF.");
         }
 
-        var members = Regex.Matches(text.Substring(tableStart), @"^\s*\d+[.)]?\s+(\S[^\r\n]*)$", RegexOptions.Multiline)
+        var members = Regex.Matches(text.Substring(tableStart), @"^\s*\d+[.)]?\s+(\S[^\r\n]*)\r?$", RegexOptions.Multiline)
             .Select(match => NormalizeWhitespace(match.Groups[1].Value))
             .ToList();
 

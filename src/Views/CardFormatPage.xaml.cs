@@ -1335,6 +1335,7 @@ namespace NorroRex.Views
             RationCardNewOption.IsChecked = false;
             CardPrinterOption.IsChecked = false;
             A4PrinterOption.IsChecked = false;
+            FourBySixPrinterOption.IsChecked = false;
             PassportPhotoOption.IsChecked = false;
             A4PrinterOption.IsEnabled = true;
             CardPrinterOption.IsEnabled = true;
@@ -1960,10 +1961,10 @@ namespace NorroRex.Views
                 return;
             }
 
-            if (item.IsScannedCopy)
+            if (item.IsScannedCopy || item.HasWholeImageAdjustControls)
             {
-                // Scanned-copy cards have no background layers to recompose against - just
-                // re-render the front side in place.
+                // Scanned copies and whole-image cards have no background layers to recompose
+                // against - just re-render the front side in place.
                 CardImageCompositor.RenderScannedSide(item, true);
                 return;
             }

@@ -877,7 +877,7 @@ namespace NorroRex.Views
             var passportSheet = _previewItems.FirstOrDefault(i => i.IsPassportPhotoSheet);
             if (passportSheet?.FrontImage is not null)
             {
-                dlg.PrintVisual(BuildFullBleedCanvas(passportSheet.FrontImage, PageWidthMm, PageHeightMm, PrintDiuPerMm), "IDGEN Print");
+                dlg.PrintVisual(LaidOut(BuildFullBleedCanvas(passportSheet.FrontImage, PageWidthMm, PageHeightMm, PrintDiuPerMm)), "IDGEN Print");
                 return 1;
             }
 
@@ -888,7 +888,7 @@ namespace NorroRex.Views
                 var canvas = BuildSheetCanvas(sheetCards, PrintDiuPerMm);
                 // Each PrintVisual call sends a separate single-page job, so a batch of several
                 // sheets reaches the queue as several jobs.
-                dlg.PrintVisual(canvas, "IDGEN Print");
+                dlg.PrintVisual(LaidOut(canvas), "IDGEN Print");
                 pagesPrinted++;
             }
 
@@ -903,12 +903,12 @@ namespace NorroRex.Views
 
                 foreach (var sheet in BuildFullPageSheets(fronts))
                 {
-                    dlg.PrintVisual(BuildFullPageSideCanvas(sheet, group.Key, PrintDiuPerMm), "IDGEN Print");
+                    dlg.PrintVisual(LaidOut(BuildFullPageSideCanvas(sheet, group.Key, PrintDiuPerMm)), "IDGEN Print");
                     pagesPrinted++;
                 }
                 foreach (var sheet in BuildFullPageSheets(backs))
                 {
-                    dlg.PrintVisual(BuildFullPageSideCanvas(sheet, group.Key, PrintDiuPerMm), "IDGEN Print");
+                    dlg.PrintVisual(LaidOut(BuildFullPageSideCanvas(sheet, group.Key, PrintDiuPerMm)), "IDGEN Print");
                     pagesPrinted++;
                 }
             }
@@ -928,7 +928,7 @@ namespace NorroRex.Views
 
             if (item.IsPassportPhotoSheet && item.FrontImage is not null)
             {
-                dlg.PrintVisual(BuildFullBleedCanvas(item.FrontImage, FourBySixPageWidthMm, FourBySixPageHeightMm, PrintDiuPerMm), "IDGEN Print");
+                dlg.PrintVisual(LaidOut(BuildFullBleedCanvas(item.FrontImage, FourBySixPageWidthMm, FourBySixPageHeightMm, PrintDiuPerMm)), "IDGEN Print");
                 return 1;
             }
 
@@ -937,7 +937,7 @@ namespace NorroRex.Views
                 return PrintFourBySixSeparateSheets(dlg, item);
             }
 
-            dlg.PrintVisual(BuildFourBySixCanvas(item, PrintDiuPerMm), "IDGEN Print");
+            dlg.PrintVisual(LaidOut(BuildFourBySixCanvas(item, PrintDiuPerMm)), "IDGEN Print");
             return 1;
         }
 
@@ -946,12 +946,12 @@ namespace NorroRex.Views
             var pagesPrinted = 0;
             if (item.FrontImage is not null)
             {
-                dlg.PrintVisual(BuildFourBySixSideCanvas(item.FrontImage, PrintDiuPerMm), "IDGEN Print");
+                dlg.PrintVisual(LaidOut(BuildFourBySixSideCanvas(item.FrontImage, PrintDiuPerMm)), "IDGEN Print");
                 pagesPrinted++;
             }
             if (item.BackImage is not null)
             {
-                dlg.PrintVisual(BuildFourBySixSideCanvas(item.BackImage, PrintDiuPerMm), "IDGEN Print");
+                dlg.PrintVisual(LaidOut(BuildFourBySixSideCanvas(item.BackImage, PrintDiuPerMm)), "IDGEN Print");
                 pagesPrinted++;
             }
             return pagesPrinted;
@@ -982,13 +982,24 @@ namespace NorroRex.Views
             return dialog;
         }
 
-        private Visual BuildFrontBackSideCanvas(BitmapSource image)
+        private Canvas BuildFrontBackSideCanvas(BitmapSource image)
         {
             if (_printerType != "FourBySix")
             {
                 return BuildFullBleedCanvas(image, Cr80PageWidthMm, Cr80PageHeightMm, PrintDiuPerMm);
             }
             return BuildFourBySixSideCanvas(image, PrintDiuPerMm);
+        }
+
+        /// <summary>A canvas built in code has no size or render data until it is laid out, and
+        /// PrintVisual prints such a canvas as a blank page.</summary>
+        private static Canvas LaidOut(Canvas canvas)
+        {
+            var size = new Size(canvas.Width, canvas.Height);
+            canvas.Measure(size);
+            canvas.Arrange(new Rect(size));
+            canvas.UpdateLayout();
+            return canvas;
         }
 
         private async void PrintFront_Click(object sender, RoutedEventArgs e)
@@ -1017,7 +1028,7 @@ namespace NorroRex.Views
             DownloadButton.IsEnabled = false;
             try
             {
-                dialog.PrintVisual(BuildFrontBackSideCanvas(item.FrontImage), "IDGEN Print - Front");
+                dialog.PrintVisual(LaidOut(BuildFrontBackSideCanvas(item.FrontImage)), "IDGEN Print - Front");
                 // A front-side print is recorded as one page.
                 var logError = await LogPrintJobAsync(1, dialog.PrintQueue.FullName);
                 var message = "Front side sent to the printer.";
@@ -1064,7 +1075,7 @@ namespace NorroRex.Views
             DownloadButton.IsEnabled = false;
             try
             {
-                dialog.PrintVisual(BuildFrontBackSideCanvas(item.BackImage), "IDGEN Print - Back");
+                dialog.PrintVisual(LaidOut(BuildFrontBackSideCanvas(item.BackImage)), "IDGEN Print - Back");
                 MessageBox.Show("Back side sent to the printer.", "Print job sent", MessageBoxButton.OK, MessageBoxImage.Information);
             }
             catch (Exception ex)

@@ -20,6 +20,34 @@ public class CardPdfTests
         return builder.Build();
     }
 
+    /// <summary>
+    /// A one-page PDF, written by hand, whose text ends each line with a carriage return (code 13,
+    /// mapped to U+000D), so the extracted text ends its lines in "\r\n" as it does on Windows.
+    /// </summary>
+    private static byte[] PdfWithWindowsLineEndings(params string[] lines)
+    {
+        var content = "BT /F1 10 Tf\n" + string.Concat(lines.Select((line, i) => $"1 0 0 1 40 {800 - i * 16} Tm ({line}\\015) Tj\n")) + "ET";
+        string[] objects =
+        {
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding << /BaseEncoding /WinAnsiEncoding /Differences [13 /uni000D] >> >>",
+            $"<< /Length {content.Length} >>\nstream\n{content}\nendstream",
+        };
+        var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (var i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{i + 1} 0 obj\n{objects[i]}\nendobj\n");
+        }
+        var xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n").Append(string.Concat(offsets.Select(o => $"{o:D10} 00000 n \n")));
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF");
+        return System.Text.Encoding.ASCII.GetBytes(pdf.ToString());
+    }
+
     private static readonly string[] RationCardHeader =
     {
         "Food Security Card",
@@ -48,6 +76,17 @@ public class CardPdfTests
             (data.RationCardNo, data.HeadOfFamily, data.ShopNo, data.District, data.ConsumerNo, data.CardType, data.GasConnection,
                 data.KeyRegSlNo, data.OfficeName, data.ApplicationStatus, data.FscRefNo));
         Assert.Equal(new[] { "SAMPLE KUMARI", "SAMPLE RAJU", "SAMPLE DEVI" }, data.Members);
+    }
+
+    [Fact]
+    public void RationCard_TextWithWindowsLineEndings_GivesMembersWithoutTheCr()
+    {
+        var pdf = PdfWithWindowsLineEndings(RationCardHeader.Concat(new[] { "Member Details", "1 SAMPLE KUMARI", "2 SAMPLE RAJU" }).ToArray());
+
+        var data = RationCardPdfParser.Parse(pdf, string.Empty);
+
+        Assert.Equal(new[] { "SAMPLE KUMARI", "SAMPLE RAJU" }, data.Members);
+        Assert.Equal("TAP012345678", data.RationCardNo);
     }
 
     [Fact]
