@@ -9,7 +9,7 @@ public partial class App : Application
 {
     /// <summary>
     /// Registers the link scheme, stops at the update window when the server requires a newer
-    /// version, and otherwise opens the dashboard for a saved session or the sign-in page.
+    /// version, and otherwise opens the dashboard for a saved, unexpired session or the sign-in page.
     /// </summary>
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -25,6 +25,11 @@ public partial class App : Application
         }
 
         SessionManager.LoadSessionFromDisk();
+        // LoadSessionFromDisk does not check token expiry, so an expired session is cleared here.
+        if (SessionManager.CurrentUser?.TokenExpiresAtUtc <= DateTime.UtcNow)
+        {
+            SessionManager.ClearSession();
+        }
         var window = new MainWindow();
         MainWindow = window;
         ShutdownMode = ShutdownMode.OnMainWindowClose;

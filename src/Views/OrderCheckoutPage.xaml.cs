@@ -192,7 +192,8 @@ namespace NorroRex.Views
 
             ErrorText.Visibility = Visibility.Collapsed;
             // The button is disabled so repeated clicks cannot start a second order. Its content
-            // is saved so a failure can restore it.
+            // is saved so it can be restored once the server answers, since PaymentPage's
+            // "Try again" and Back return to this same page.
             ConfirmButton.IsEnabled = false;
             var originalContent = ConfirmButton.Content;
             ConfirmButton.Content = "Starting payment...";
@@ -213,6 +214,8 @@ namespace NorroRex.Views
                 shipping,
                 null,
                 null);
+            ConfirmButton.IsEnabled = true;
+            ConfirmButton.Content = originalContent;
 
             // The call can succeed while the server still rejects the order, so both levels of
             // Succeeded are checked.
@@ -221,8 +224,6 @@ namespace NorroRex.Views
                 // The server's own reason is preferred over the transport error, which is
                 // preferred over the generic text.
                 ShowError(initiateResult.Data?.ErrorMessage ?? initiateResult.ErrorMessage ?? "Unable to start payment. Please try again.");
-                ConfirmButton.IsEnabled = true;
-                ConfirmButton.Content = originalContent;
                 return;
             }
 

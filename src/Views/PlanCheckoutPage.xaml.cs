@@ -186,8 +186,8 @@ public partial class PlanCheckoutPage : Page
         }
 
         ErrorText.Visibility = Visibility.Collapsed;
-        // Disabled so a second click cannot start another payment. It is restored only on failure;
-        // on success the page navigates away.
+        // Disabled so a second click cannot start another payment. It is restored once the server
+        // answers, since PaymentPage's "Try again" and Back return to this same page.
         ConfirmButton.IsEnabled = false;
         var originalContent = ConfirmButton.Content;
         ConfirmButton.Content = "Starting payment...";
@@ -201,12 +201,12 @@ public partial class PlanCheckoutPage : Page
             selectedOption,
             applyImmediately,
             _appliedWalletCredit > 0 ? _appliedWalletCredit : (decimal?)null);
+        ConfirmButton.IsEnabled = true;
+        ConfirmButton.Content = originalContent;
 
         if (!initiateResult.Succeeded || initiateResult.Data == null || !initiateResult.Data.Succeeded)
         {
             ShowError(initiateResult.Data?.ErrorMessage ?? initiateResult.ErrorMessage ?? "Unable to start payment. Please try again.");
-            ConfirmButton.IsEnabled = true;
-            ConfirmButton.Content = originalContent;
             return;
         }
 
