@@ -112,7 +112,7 @@ internal static class ApiRequest
                 return titleProp.GetString();
             }
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
         }
 

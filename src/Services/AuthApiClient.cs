@@ -243,9 +243,10 @@ namespace NorroRex.Services
                     return title.GetString();
                 }
             }
-            catch (JsonException)
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException)
             {
-                // Non-JSON error body; let the caller fall back to a generic message.
+                // Non-JSON error body, or JSON of another shape (an array or string root, a non-string
+                // field error); let the caller fall back to a generic message.
             }
 
             // Null also covers valid JSON with none of the three shapes, so the caller's

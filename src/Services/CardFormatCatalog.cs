@@ -12,8 +12,8 @@ namespace NorroRex.Services
         public static readonly Dictionary<string, string> ApiToDisplayName = new()
         {
             { "Aadhaar", "Aadhaar Card" },
-            { "PanNsdl", "PAN Card (UTI)" },
-            { "PanUti", "PAN Card (NSDL)" },
+            { "PanNsdl", "PAN Card (NSDL)" },
+            { "PanUti", "PAN Card (UTI)" },
             { "VoterId", "Voter ID Card" },
             { "UmidHealthCard", "UMID Health Card" },
             { "Abha", "ABHA Card" },

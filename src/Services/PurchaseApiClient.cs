@@ -273,9 +273,9 @@ namespace NorroRex.Services
                     return titleProp.GetString();
                 }
             }
-            catch (JsonException)
+            catch (Exception ex) when (ex is JsonException or InvalidOperationException)
             {
-                // Not JSON - fall through to the generic message.
+                // Not JSON, or JSON of another shape - fall through to the generic message.
             }
 
             return null;

@@ -118,7 +118,7 @@ public static class TrialApiClient
             if (root.TryGetProperty("title", out JsonElement title) && title.ValueKind == JsonValueKind.String)
                 return title.GetString();
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
         }
 

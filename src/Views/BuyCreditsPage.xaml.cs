@@ -75,7 +75,7 @@ public partial class BuyCreditsPage : Page
         NavigationService?.Navigate(new PaymentPage(initiateResult.Data, async (razorpayOrderId, razorpayPaymentId, razorpaySignature) =>
         {
             var verifyResult = await PrintJobApiClient.VerifyCreditPurchaseAsync(purchaseId, razorpayOrderId, razorpayPaymentId, razorpaySignature);
-            if (!verifyResult.Succeeded || verifyResult.Data == null)
+            if (!verifyResult.Succeeded || verifyResult.Data == null || !verifyResult.Data.Succeeded)
             {
                 return new PaymentVerifyOutcome
                 {

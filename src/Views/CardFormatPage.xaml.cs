@@ -21,8 +21,8 @@ namespace NorroRex.Views
         private static readonly Dictionary<string, string> CardFormatApiNames = new()
         {
             ["Aadhaar Card"] = "Aadhaar",
-            ["PAN Card (NSDL)"] = "PanUti",
-            ["PAN Card (UTI)"] = "PanNsdl",
+            ["PAN Card (NSDL)"] = "PanNsdl",
+            ["PAN Card (UTI)"] = "PanUti",
             ["Voter ID Card"] = "VoterId",
             ["UMID Health Card"] = "UmidHealthCard",
             ["ABHA Card"] = "Abha",
@@ -499,9 +499,10 @@ namespace NorroRex.Views
 
             if (orientation == 1) return frame;
 
-            // 3, 6 and 8 are the rotated-only orientations. Values outside 1..8 give angle 0 and
-            // no mirror, so the frame is returned unchanged.
-            double angle = orientation switch { 3 => 180, 6 => 90, 8 => 270, _ => 0 };
+            // 3, 6 and 8 are the rotated-only orientations; 4, 5 and 7 are the same rotations
+            // followed by a horizontal mirror. Values outside 1..8 give angle 0 and no mirror, so
+            // the frame is returned unchanged.
+            double angle = orientation switch { 3 or 4 => 180, 6 or 5 => 90, 8 or 7 => 270, _ => 0 };
             bool mirrorHorizontal = orientation is 2 or 4 or 5 or 7; // the mirrored orientations
 
             BitmapSource transformed = frame;

@@ -233,7 +233,7 @@ namespace NorroRex.Views
             NavigationService?.Navigate(new PaymentPage(initiateResult.Data, async (razorpayOrderId, razorpayPaymentId, razorpaySignature) =>
             {
                 var verifyResult = await ProductsApiClient.VerifyOrderAsync(orderId, razorpayOrderId, razorpayPaymentId, razorpaySignature);
-                if (!verifyResult.Succeeded || verifyResult.Data == null)
+                if (!verifyResult.Succeeded || verifyResult.Data == null || !verifyResult.Data.Succeeded)
                 {
                     return new PaymentVerifyOutcome
                     {

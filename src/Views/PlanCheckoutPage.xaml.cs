@@ -217,7 +217,7 @@ public partial class PlanCheckoutPage : Page
         NavigationService?.Navigate(new PaymentPage(initiateResult.Data, async (razorpayOrderId, razorpayPaymentId, razorpaySignature) =>
         {
             var verifyResult = await PurchaseApiClient.VerifyAsync(paymentId, razorpayOrderId, razorpayPaymentId, razorpaySignature);
-            if (!verifyResult.Succeeded || verifyResult.Data == null)
+            if (!verifyResult.Succeeded || verifyResult.Data == null || !verifyResult.Data.Succeeded)
             {
                 return new PaymentVerifyOutcome
                 {

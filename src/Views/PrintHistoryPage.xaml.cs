@@ -35,6 +35,9 @@ namespace NorroRex.Views
         private DateTime? _activeTo;
         private int _currentPage = 1;
         private int _totalPages = 1;
+        // Each load takes the next number. A response that arrives after a newer load began (a
+        // filter, a clear or a page) is dropped, so only the latest load fills the page.
+        private int _loadNumber;
 
         public PrintHistoryPage()
         {
@@ -44,6 +47,7 @@ namespace NorroRex.Views
 
         private async System.Threading.Tasks.Task LoadHistoryAsync()
         {
+            var loadNumber = ++_loadNumber;
             PrintJobsGrid.Visibility = Visibility.Collapsed;
             EmptyText.Visibility = Visibility.Collapsed;
             LoadingText.Text = "Loading print history...";
@@ -69,6 +73,7 @@ namespace NorroRex.Views
             }
 
             var result = await PrintJobApiClient.GetMyPrintJobsAsync(user.Token, _activeFrom, _activeTo, _currentPage, PageSize);
+            if (loadNumber != _loadNumber) return;
 
             // Loading text is hidden first; the failure branch shows it again to carry the error
             // message.
@@ -86,9 +91,13 @@ namespace NorroRex.Views
             // so the indicator reads "Page 1 of 1".
             _totalPages = data.TotalCount == 0 ? 1 : (int)Math.Ceiling(data.TotalCount / (double)PageSize);
             // Keeps the indicator and buttons in range when the total shrank since the previous
-            // load.
+            // load, and fetches that last page, since the page asked for lies past the end.
             if (_currentPage > _totalPages)
+            {
                 _currentPage = _totalPages;
+                await LoadHistoryAsync();
+                return;
+            }
 
             if (data.Items.Count == 0)
             {

@@ -59,10 +59,18 @@ public partial class ProductsPage : Page
         // Loaded can fire more than once during a page's life, and each time reloads the product
         // list.
         Loaded += async (_, _) => await LoadAsync();
-        // The summary refreshes on every change to the shared cart collection, including changes
-        // made from other screens.
-        CartManager.Items.CollectionChanged += (_, _) => RefreshCartSummary();
+        // The summary refreshes on every change to the shared cart collection while the page is
+        // shown. The handler is removed on Unloaded, so the shared collection does not keep every
+        // page alive; Loaded adds it back and catches up with changes made on other screens.
+        Loaded += (_, _) =>
+        {
+            CartManager.Items.CollectionChanged += CartItems_CollectionChanged;
+            RefreshCartSummary();
+        };
+        Unloaded += (_, _) => CartManager.Items.CollectionChanged -= CartItems_CollectionChanged;
     }
+
+    private void CartItems_CollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => RefreshCartSummary();
 
     private async System.Threading.Tasks.Task LoadAsync()
     {

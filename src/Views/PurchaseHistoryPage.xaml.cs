@@ -61,6 +61,9 @@ namespace NorroRex.Views
         private int _ordersTotalPages = 1;
         private DateTime? _activeFrom;
         private DateTime? _activeTo;
+        // Each load takes the next number. A response that arrives after a newer load began (the
+        // other tab, a filter or a page) is dropped, so only the latest load fills the page.
+        private int _loadNumber;
 
         public PurchaseHistoryPage()
         {
@@ -92,6 +95,7 @@ namespace NorroRex.Views
         /// </summary>
         private async Task LoadPaymentsAsync()
         {
+            var loadNumber = ++_loadNumber;
             OrdersGrid.Visibility = Visibility.Collapsed;
             PaymentsGrid.Visibility = Visibility.Collapsed;
             EmptyText.Visibility = Visibility.Collapsed;
@@ -117,6 +121,7 @@ namespace NorroRex.Views
             }
 
             var result = await PaymentApiClient.GetMyPaymentsAsync(user.Token, _activeFrom, _activeTo, _paymentsPage, PageSize);
+            if (loadNumber != _loadNumber) return;
 
             // LoadingText doubles as the error display below.
             LoadingText.Visibility = Visibility.Collapsed;
@@ -135,11 +140,13 @@ namespace NorroRex.Views
                 ? 1
                 : (int)Math.Ceiling(result.Data.TotalCount / (double)PageSize);
             // If the total shrank below the current page, the page number is pulled back so the
-            // indicator and buttons stay in range. The rows shown are still the ones this request
-            // returned.
+            // indicator and buttons stay in range, and that last page is fetched, since the page
+            // asked for lies past the end.
             if (_paymentsPage > _paymentsTotalPages)
             {
                 _paymentsPage = _paymentsTotalPages;
+                await LoadPaymentsAsync();
+                return;
             }
 
             if (result.Data.Items.Count == 0)
@@ -161,6 +168,7 @@ namespace NorroRex.Views
 
         private async Task LoadOrdersAsync()
         {
+            var loadNumber = ++_loadNumber;
             PaymentsGrid.Visibility = Visibility.Collapsed;
             OrdersGrid.Visibility = Visibility.Collapsed;
             EmptyText.Visibility = Visibility.Collapsed;
@@ -177,6 +185,7 @@ namespace NorroRex.Views
             }
 
             var result = await ProductsApiClient.GetMyOrdersAsync(user.Token, _activeFrom, _activeTo, _ordersPage, PageSize);
+            if (loadNumber != _loadNumber) return;
 
             LoadingText.Visibility = Visibility.Collapsed;
 
@@ -194,6 +203,8 @@ namespace NorroRex.Views
             if (_ordersPage > _ordersTotalPages)
             {
                 _ordersPage = _ordersTotalPages;
+                await LoadOrdersAsync();
+                return;
             }
 
             if (result.Data.Items.Count == 0)

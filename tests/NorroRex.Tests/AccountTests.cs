@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using NorroRex.Models;
 using NorroRex.Services;
 
@@ -170,6 +172,33 @@ public class ServerStateTests
         finally
         {
             StandIn.SetMinimumVersion("1.0.0");
+        }
+    }
+
+    [Fact]
+    public async Task ErrorBodyOfAnotherShape_GivesTheStatusMessage()
+    {
+        StandIn.Stop();
+        var body = "";
+        var other = WebApplication.Create(new[] { "--urls", ApiConfig.BaseUrl.TrimEnd('/'), "--Logging:LogLevel:Default=Warning" });
+        other.MapFallback(() => Results.Text(body, "application/json", statusCode: 400));
+        await other.StartAsync();
+        try
+        {
+            foreach (var shape in new[] { "[\"x\"]", "\"x\"", "{\"errors\":{\"Name\":[1]}}" })
+            {
+                body = shape;
+                Assert.Equal("Request failed (400).", (await AuthApiClient.LoginAsync("u", "p", "d")).ErrorMessage);
+                Assert.Equal("Request failed (400).", (await ProfileApiClient.UpdateMyProfileAsync("t", new UpdateProfileRequestDto())).ErrorMessage);
+                Assert.Equal("Request failed (400).", (await TrialApiClient.SignUpAsync("n", "e", "p", "c", "u", "p")).ErrorMessage);
+                Assert.Equal("Request failed (400).", (await PurchaseApiClient.InitiateAsync("t", "p", null, true, null)).ErrorMessage);
+                Assert.Equal("Request failed (400).", (await PrintJobApiClient.GetMyCreditsAsync("t")).ErrorMessage);
+            }
+        }
+        finally
+        {
+            await other.StopAsync();
+            StandIn.Start();
         }
     }
 

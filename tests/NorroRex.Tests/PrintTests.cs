@@ -57,6 +57,7 @@ public class PrintTests
         var history = (await PrintJobApiClient.GetMyPrintJobsAsync(token, null, null, 1, 10)).Data;
         Assert.Equal(2, history.TotalCount);
         Assert.Equal(new[] { "PanUti", "Aadhaar" }, history.Items.Select(j => j.CardFormat));
+        Assert.Equal("PAN Card (UTI)", CardFormatCatalog.ApiToDisplayName[history.Items[0].CardFormat]);
         Assert.Equal(new[] { 100, 8 }, history.Items.Select(j => j.CardsPrinted));
         Assert.Equal("Aadhaar: 8", history.Items[1].FormatBreakdown);
         Assert.Equal(10, history.Items[1].CardsPerSheet);
