@@ -1661,7 +1661,7 @@ namespace NorroRex.Views
                 // A blank-back format never reads pixels.Back; it gets a plain white image
                 // instead.
                 var back = FormatsWithBlankBack.Contains(apiCardFormat)
-                    ? new SideBuildResult(CreateBlankWhiteBitmap(1011, CardCropHeightPx), null, null, null)
+                    ? new SideBuildResult(CreateBlankWhiteBitmap(CardImageCompositor.Cr80WidthPx, CardCropHeightPx), null, null, null)
                     : BuildSideImage(backPage, pixels.Back, apiCardFormat, isFront: false);
 
                 // The front's language wins; the back's is used only when the front has none.
@@ -1817,7 +1817,7 @@ namespace NorroRex.Views
         /// Crop rects are applied in pixels, so this bitmap's 300 DPI metadata doesn't affect
         /// CropRegion, and it is not normalized.
         /// </summary>
-        private static BitmapImage RenderPdfPage(byte[] pdfBytes, int pageIndex, string password, int dpi = 300)
+        private static BitmapImage RenderPdfPage(byte[] pdfBytes, int pageIndex, string password, int dpi = CaptureDpi)
         {
             using var ms = new MemoryStream();
             Conversion.SavePng(ms, pdfBytes, pageIndex, password, new PDFtoImage.RenderOptions(
@@ -1858,7 +1858,7 @@ namespace NorroRex.Views
             if (cropped == null) return new SideBuildResult(null, null, null, null);
 
             if (CardImageCompositor.NeedsCornerMask(apiCardFormat))
-                cropped = CardImageCompositor.MaskCorners(cropped, 40);
+                cropped = CardImageCompositor.MaskCorners(cropped, CardImageCompositor.CornerMaskSizePx);
 
             double rotationDegrees = CardImageCompositor.GetRotationDegrees(apiCardFormat, isFront);
             if (rotationDegrees != 0) cropped = CardImageCompositor.RotateImage(cropped, rotationDegrees);
@@ -1881,7 +1881,9 @@ namespace NorroRex.Views
             // with zero darkening.
             if (CardImageCompositor.NeedsTextDarkening(apiCardFormat))
             {
-                working = isFront ? CardImageCompositor.DarkenText(working, 60, 10, 225, 270) : CardImageCompositor.DarkenText(working, 0, 0, 0, 0);
+                working = isFront
+                    ? CardImageCompositor.DarkenText(working, CardImageCompositor.PhotoLeftPx, CardImageCompositor.PhotoTopPx, CardImageCompositor.PhotoWidthPx, CardImageCompositor.PhotoHeightPx)
+                    : CardImageCompositor.DarkenText(working, 0, 0, 0, 0);
             }
 
             // The option flagged as default is used, or the first one when none is flagged. A
@@ -1891,11 +1893,10 @@ namespace NorroRex.Views
 
             // The format's content placement on the background is given in mm - converted to
             // 300 DPI pixels here.
-            const double pxPerMm = 11.811023622047244;
             var placement = CardImageCompositor.GetContentPlacement(apiCardFormat, isFront);
             var composed = CardImageCompositor.ComposeOnBackground(background, working,
-                placement.LeftMm * pxPerMm, placement.TopMm * pxPerMm,
-                placement.HeightMm * pxPerMm, placement.RightMm * pxPerMm);
+                placement.LeftMm * CardImageCompositor.PxPerMm, placement.TopMm * CardImageCompositor.PxPerMm,
+                placement.HeightMm * CardImageCompositor.PxPerMm, placement.RightMm * CardImageCompositor.PxPerMm);
 
             return new SideBuildResult(composed, working, selectedOption.Name, selectedOption.Language);
         }
@@ -1947,10 +1948,10 @@ namespace NorroRex.Views
             {
                 // Steps of 15 clamped to -100..100. Example: from 0, seven presses reach 105,
                 // which is held at 100; the next press down gives 85.
-                case "BrightnessUp": item.FrontBrightness = Math.Clamp(item.FrontBrightness + 15, -100, 100); break;
-                case "BrightnessDown": item.FrontBrightness = Math.Clamp(item.FrontBrightness - 15, -100, 100); break;
-                case "ContrastUp": item.FrontContrast = Math.Clamp(item.FrontContrast + 15, -100, 100); break;
-                case "ContrastDown": item.FrontContrast = Math.Clamp(item.FrontContrast - 15, -100, 100); break;
+                case "BrightnessUp": item.FrontBrightness = Math.Clamp(item.FrontBrightness + CardImageCompositor.BrightnessContrastStep, -CardImageCompositor.BrightnessContrastLimit, CardImageCompositor.BrightnessContrastLimit); break;
+                case "BrightnessDown": item.FrontBrightness = Math.Clamp(item.FrontBrightness - CardImageCompositor.BrightnessContrastStep, -CardImageCompositor.BrightnessContrastLimit, CardImageCompositor.BrightnessContrastLimit); break;
+                case "ContrastUp": item.FrontContrast = Math.Clamp(item.FrontContrast + CardImageCompositor.BrightnessContrastStep, -CardImageCompositor.BrightnessContrastLimit, CardImageCompositor.BrightnessContrastLimit); break;
+                case "ContrastDown": item.FrontContrast = Math.Clamp(item.FrontContrast - CardImageCompositor.BrightnessContrastStep, -CardImageCompositor.BrightnessContrastLimit, CardImageCompositor.BrightnessContrastLimit); break;
                 default: return;
             }
 
@@ -1980,10 +1981,10 @@ namespace NorroRex.Views
 
             switch (action)
             {
-                case "BrightnessUp": item.BackBrightness = Math.Clamp(item.BackBrightness + 15, -100, 100); break;
-                case "BrightnessDown": item.BackBrightness = Math.Clamp(item.BackBrightness - 15, -100, 100); break;
-                case "ContrastUp": item.BackContrast = Math.Clamp(item.BackContrast + 15, -100, 100); break;
-                case "ContrastDown": item.BackContrast = Math.Clamp(item.BackContrast - 15, -100, 100); break;
+                case "BrightnessUp": item.BackBrightness = Math.Clamp(item.BackBrightness + CardImageCompositor.BrightnessContrastStep, -CardImageCompositor.BrightnessContrastLimit, CardImageCompositor.BrightnessContrastLimit); break;
+                case "BrightnessDown": item.BackBrightness = Math.Clamp(item.BackBrightness - CardImageCompositor.BrightnessContrastStep, -CardImageCompositor.BrightnessContrastLimit, CardImageCompositor.BrightnessContrastLimit); break;
+                case "ContrastUp": item.BackContrast = Math.Clamp(item.BackContrast + CardImageCompositor.BrightnessContrastStep, -CardImageCompositor.BrightnessContrastLimit, CardImageCompositor.BrightnessContrastLimit); break;
+                case "ContrastDown": item.BackContrast = Math.Clamp(item.BackContrast - CardImageCompositor.BrightnessContrastStep, -CardImageCompositor.BrightnessContrastLimit, CardImageCompositor.BrightnessContrastLimit); break;
                 default: return;
             }
 
